@@ -5,6 +5,9 @@ using UnityEngine;
 
 namespace LobbyPlus;
 
+/// <summary>The screen corner the lobby info box goes in.</summary>
+internal enum InfoCorner { TopLeft, TopRight, BottomLeft, BottomRight }
+
 /// <summary>
 /// A small box with the player count, the Steam lobby limit and whether people can join
 /// right now. Drawn in the lobby menu, the truck and the shop, and also during levels

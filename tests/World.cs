@@ -64,8 +64,12 @@ internal static class World
 
     internal static int Logged(string text) => Log.Count(line => line.Contains(text));
 
-    /// <summary>The lines the lobby box drew in the last frame.</summary>
-    internal static string[] BoxLines() => GUI.Drawn.Skip(1).Select(drawn => drawn.text).ToArray();
+    /// <summary>The lines drawn inside the lobby box in the last frame.</summary>
+    internal static string[] BoxLines()
+    {
+        Rect box = GUI.Drawn[0].rect;
+        return GUI.Drawn.Skip(1).Where(drawn => drawn.rect.x < box.x + box.width).Select(drawn => drawn.text).ToArray();
+    }
 
     private sealed class Recorder : ILogListener
     {

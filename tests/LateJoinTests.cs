@@ -35,7 +35,7 @@ public class LateJoinTests
         ChangeLevel();
         Assert.False(PhotonNetwork.CurrentRoom.IsOpen);
         ChangeLevel(RunManager.ChangeLevelType.Shop);
-        Assert.True(PhotonNetwork.CurrentRoom.IsOpen && PhotonNetwork.CurrentRoom.IsVisible);
+        Assert.True(PhotonNetwork.CurrentRoom.IsOpen && PhotonNetwork.CurrentRoom.IsVisible && !Lobby.Joinable);
 
         Start("[Late Join]\nAllow In Shop = false\n");
         Host();
@@ -152,11 +152,12 @@ public class LateJoinTests
         var shop = RunManager.instance.levelCurrent;
         var generator = LevelGenerator.Instance;
         Join("Alice");
+        EngineLoop.Run(0.5f);
         Join("Bob");
-        EngineLoop.Run(0.9f);
+        EngineLoop.Run(0.4f);
         Assert.Equal(0, Logged("joined in the shop"));
 
-        EngineLoop.Run(0.3f);
+        EngineLoop.Run(1.2f);
         Assert.Equal(1, Logged("Alice joined in the shop. Reloading the shop for everyone"));
         Assert.Equal(0, Logged("Bob joined in the shop"));
         Assert.True(LevelGenerator.Instance != generator && RunManager.instance.levelCurrent == shop);

@@ -45,9 +45,8 @@ public class SessionLogTests
 
         Player alice = PhotonNetwork.CurrentRoom.AddPlayer("Alice");
         PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = code, Sender = alice.ActorNumber });
-        Assert.Contains("LOG MARKER from Alice", Newest().Last());
         PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = (byte)(code + 1), Sender = alice.ActorNumber });
-        Assert.Contains("LOG MARKER from Alice", Newest().Last());
+        Assert.Single(Newest(), line => line.Contains("LOG MARKER from Alice"));
         EngineLoop.Frame();
         Assert.Equal("<b>Alice set a log marker</b>", GUI.Drawn.Last().text);
     }

@@ -16,7 +16,6 @@ namespace ExitGames.Client.Photon
     {
         public byte Code;
         public int Sender;
-        public object CustomData;
     }
 
     public struct SendOptions
@@ -37,7 +36,7 @@ namespace Photon.Realtime
         }
 
         public int ActorNumber { get; }
-        public string NickName { get; set; }
+        public string NickName { get; }
     }
 
     public enum ReceiverGroup { Others, All, MasterClient }

@@ -69,7 +69,7 @@ public class NetworkConnect : MonoBehaviour
 
 public class RunManager : MonoBehaviour
 {
-    public enum ChangeLevelType { Normal, LobbyMenu, MainMenu, Shop }
+    public enum ChangeLevelType { Normal, Shop }
 
     public static RunManager instance;
     public Level levelMainMenu = new Level("Main Menu");
@@ -99,8 +99,6 @@ public class RunManager : MonoBehaviour
     public void ChangeLevel(bool _completedLevel, bool _levelFailed, ChangeLevelType _changeLevelType = ChangeLevelType.Normal)
     {
         levelCurrent = debugLevel ?? (_changeLevelType == ChangeLevelType.Shop ? levelShop[0]
-            : _changeLevelType == ChangeLevelType.LobbyMenu ? levelLobbyMenu
-            : _changeLevelType == ChangeLevelType.MainMenu ? levelMainMenu
             : _levelFailed ? levelArena
             : levelCurrent == levelLobby ? levels[0] : levelLobby);
         restarting = true;

@@ -18,10 +18,10 @@ namespace ExitGames.Client.Photon
         public int Sender;
     }
 
+    /// <summary>Everything arrives in the stand-in, so the options carry nothing.</summary>
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 

@@ -193,6 +193,9 @@ internal static class LobbyInfoOverlay
     private static void CreateStyles(int fontSize)
     {
         styledFontSize = fontSize;
+        // A rebuild replaces the old background, so it is freed here rather than left behind.
+        if (boxStyle != null)
+            Object.Destroy(boxStyle.normal.background);
 
         // HideAndDontSave keeps the texture from being unloaded with scenes, so boxStyle's
         // background stays valid.

@@ -86,8 +86,7 @@ internal static class LateJoin
             return;
         }
 
-        // The object cast makes this a plain reference check.
-        if (run == null || levelGenerator == null || director == null || (object)room == null) return;
+        if (run == null || levelGenerator == null || director == null || room == null) return;
 
         // Joining opens only once the level is generated and in Main state. The room must not
         // already be open, so this runs once per level and not every tick.
@@ -150,7 +149,7 @@ internal static class LateJoin
         var room = PhotonNetwork.CurrentRoom;
         // Nothing to do if the room is closed and we didn't open it. If we opened it, the lobby is
         // locked again even when the room already reads closed.
-        if ((object)room == null || (!room.IsOpen && !openedByUs)) return;
+        if (room == null || (!room.IsOpen && !openedByUs)) return;
 
         PhotonNetwork.SetRoomOpen(false);
         room.IsVisible = false;

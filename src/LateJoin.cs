@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
@@ -358,9 +359,9 @@ internal static class LateJoin
         // Spawn the joiner at a random spawn point, preferring non-debug ones.
         var spawnPoints = Object.FindObjectsByType<SpawnPoint>(FindObjectsSortMode.None);
         // Debug spawn points are used only when a level has no other kind.
-        var spots = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(spawnPoints, p => p != null && !p.debug));
+        var spots = spawnPoints.Where(p => p != null && !p.debug).ToList();
         if (spots.Count == 0)
-            spots = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(spawnPoints, p => p != null));
+            spots = spawnPoints.Where(p => p != null).ToList();
         if (spots.Count == 0)
         {
             Plugin.Log.LogWarning("Couldn't place " + name + ": this level has no spawn points.");

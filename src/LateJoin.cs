@@ -331,10 +331,9 @@ internal static class LateJoin
 
         // The current level is set as the debug level for the duration of the shop change,
         // so the change loads this same level again.
-        var level = run.levelCurrent;
         // The debug level is reset in finally even if ChangeLevel throws, and only when it was
         // actually set.
-        var steered = GameAccess.SetDebugLevel(run, level);
+        var steered = GameAccess.SetDebugLevel(run, run.levelCurrent);
         try { run.ChangeLevel(false, false, RunManager.ChangeLevelType.Shop); }
         finally { if (steered) GameAccess.SetDebugLevel(run, null); }
     }

@@ -88,10 +88,10 @@ internal static class GameAccess
     /// </summary>
     internal static Vector3 ParkingSpot()
     {
-        var am = AssetManager.instance;
+        var assetManager = AssetManager.instance;
         // Objects created here start at this point, away from the players, until the game moves
         // them.
-        return am != null && physDisabledPosition != null ? physDisabledPosition(am) : new Vector3(0f, 3000f, 0f);
+        return assetManager != null && physDisabledPosition != null ? physDisabledPosition(assetManager) : new Vector3(0f, 3000f, 0f);
     }
 
     static MethodInfo Setter(Type type, string property)
@@ -179,5 +179,5 @@ internal static class GameAccess
 
     // PhotonNetwork.persistentObjectsRoomClosed. null means we can't check (field not found).
     internal static bool? RoomCloseConfirmed =>
-        roomCloseConfirmed == null ? (bool?)null : (bool)roomCloseConfirmed.GetValue(null);
+        roomCloseConfirmed == null ? null : (bool)roomCloseConfirmed.GetValue(null);
 }

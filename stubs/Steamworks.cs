@@ -62,12 +62,12 @@ namespace Steamworks.Data
             set { if (IsOwnedBy(SteamClient.SteamId)) State.MaxMembers = value; }
         }
 
-        public bool IsOwnedBy(SteamId k) => Id.IsValid && State.Owner.Value == k.Value;
+        public bool IsOwnedBy(SteamId steamId) => Id.IsValid && State.Owner.Value == steamId.Value;
 
-        public bool SetJoinable(bool b)
+        public bool SetJoinable(bool joinable)
         {
             if (!IsOwnedBy(SteamClient.SteamId)) return false;
-            State.Joinable = b;
+            State.Joinable = joinable;
             return true;
         }
 
